@@ -71,19 +71,23 @@ namespace SilentLoop
 
         private static void WaitForExitSignal(Form form)
         {
-            using (var pipeServer = new System.IO.Pipes.NamedPipeServerStream("WhiteClothCapture_SilentLoopPipe", System.IO.Pipes.PipeDirection.In))
+            while (true)
             {
-                // Only one connection is served; any line other than "EXIT" ends the listener and
-                // the helper keeps running with no way to stop it over the pipe.
-                pipeServer.WaitForConnection();
-                using (StreamReader reader = new StreamReader(pipeServer))
+                using (var pipeServer = new System.IO.Pipes.NamedPipeServerStream("WhiteClothCapture_SilentLoopPipe", System.IO.Pipes.PipeDirection.In))
                 {
-                    string message = reader.ReadLine();
-                    if (message == "EXIT")
+                    // One connection per server instance; after a line other than "EXIT" the loop
+                    // waits for the next caller on the same pipe name.
+                    pipeServer.WaitForConnection();
+                    using (StreamReader reader = new StreamReader(pipeServer))
                     {
-                        StopLoop();
-                        // Close must run on the thread that created the form, hence Invoke.
-                        form.Invoke(new Action(() => form.Close()));
+                        string message = reader.ReadLine();
+                        if (message == "EXIT")
+                        {
+                            StopLoop();
+                            // Close must run on the thread that created the form, hence Invoke.
+                            form.Invoke(new Action(() => form.Close()));
+                            return;
+                        }
                     }
                 }
             }
