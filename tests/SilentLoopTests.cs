@@ -39,8 +39,7 @@ namespace SilentLoop.Tests
             {
                 process.ErrorDataReceived += (_, e) =>
                 {
-                    lock (log)
-                        log.WriteLine(e.Data);
+                    log.WriteLine(e.Data);
                     if (e.Data == "PlaySound(silent.wav, 0x20009) -> TRUE")
                         started.Set();
                 };
@@ -55,6 +54,7 @@ namespace SilentLoop.Tests
 
                     Send("EXIT");
                     Assert.True(process.WaitForExit(10000));
+                    // The untimed wait also drains what is left of standard error.
                     process.WaitForExit();
                     Assert.Contains("PlaySound(NULL, 0x1) -> TRUE", log.ToString());
                 }
