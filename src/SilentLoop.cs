@@ -102,7 +102,7 @@ namespace SilentLoop
         {
             this.ShowInTaskbar = false;
             this.FormBorderStyle = FormBorderStyle.None;
-            this.Opacity = 0; // Optional: keep invisible
+            this.Opacity = 0; // Borderless and out of the taskbar is not enough; this hides the window.
             this.Load += HiddenForm_Load;
         }
 
